@@ -278,7 +278,7 @@ public partial class LabelPickerControl : ContentView
       || SpotlightService.IsDescendantOf(active, this));
     bool isLight = Microsoft.Maui.Controls.Application.Current?.RequestedTheme
       == Microsoft.Maui.ApplicationModel.AppTheme.Light;
-    Color spotlitColor = SpotlightService.Instance.Colors.Current;
+    Color spotlitColor = SpotlightColors.Current;
     Color defaultColor = isLight ? Microsoft.Maui.Graphics.Colors.Black : Microsoft.Maui.Graphics.Colors.White;
     _labelText.TextColor = spotlit ? spotlitColor : defaultColor;
     _labelText.FontAttributes = spotlit ? FontAttributes.Bold : FontAttributes.None;

@@ -1,0 +1,100 @@
+namespace Ralmefen.Configuration.Editor.Controls.Services;
+
+/// <summary>
+/// Decides which registered control is spotlit. A search lock holds the spotlight on its control until
+/// that control clears it or the person taps the background; an edit lock holds it while the control has
+/// keyboard focus; otherwise the spotlight follows the pointer (the innermost hovered control), or none.
+/// </summary>
+public sealed class SpotlightService
+{
+    public static SpotlightService Instance { get; } = new();
+
+    private readonly HashSet<object> _registered = [];
+    private readonly List<object> _hovered = [];
+    private object? _editLock;
+    private object? _searchLock;
+
+    public object? Active { get; private set; }
+
+    public event Action<object?>? ActiveControlChanged;
+
+    public void Register(object control) => _registered.Add(control);
+
+    public void Unregister(object control)
+    {
+        _registered.Remove(control);
+        _hovered.Remove(control);
+        if (_editLock == control) _editLock = null;
+        if (_searchLock == control) _searchLock = null;
+        Update();
+    }
+
+    // Pointer entered: the control joins the hovered ones, innermost last.
+    public void SetActive(object control)
+    {
+        if (!_registered.Contains(control)) return;
+        _hovered.Remove(control);
+        _hovered.Add(control);
+        Update();
+    }
+
+    public void ClearActive(object control)
+    {
+        _hovered.Remove(control);
+        Update();
+    }
+
+    public void SetEditLock(object control)
+    {
+        if (!_registered.Contains(control)) return;
+        _editLock = control;
+        Update();
+    }
+
+    public void ClearEditLock(object control)
+    {
+        if (_editLock == control) _editLock = null;
+        Update();
+    }
+
+    public void SetSearchLock(object control)
+    {
+        if (!_registered.Contains(control)) return;
+        _searchLock = control;
+        Update();
+    }
+
+    public void ClearSearchLock(object control)
+    {
+        if (_searchLock == control) _searchLock = null;
+        Update();
+    }
+
+    public void ClearSearchLockOnBackgroundTap()
+    {
+        _searchLock = null;
+        Update();
+    }
+
+    // A tap spotlights the tapped control at once; the locks stay as they are.
+    public void NotifyControlTap(object control)
+    {
+        if (_registered.Contains(control)) Change(control);
+    }
+
+    public static bool IsDescendantOf(object active, Element ancestor)
+    {
+        for (var e = (active as Element)?.Parent; e is not null; e = e.Parent)
+            if (ReferenceEquals(e, ancestor)) return true;
+        return false;
+    }
+
+    private void Update() => Change(_searchLock ?? _editLock ?? _hovered.LastOrDefault());
+
+    private void Change(object? active)
+    {
+        if (ReferenceEquals(active, Active)) return;
+        Active = active;
+        ActiveControlChanged?.Invoke(active);
+    }
+}

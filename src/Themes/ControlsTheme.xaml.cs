@@ -1,0 +1,9 @@
+namespace Ralmefen.Configuration.Editor.Controls.Themes;
+
+public partial class ControlsTheme : ResourceDictionary
+{
+    public ControlsTheme()
+    {
+        InitializeComponent();
+    }
+}
