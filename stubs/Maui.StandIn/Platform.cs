@@ -22,7 +22,7 @@ namespace Microsoft.Maui.Controls
 
         internal static void Close(Window window)
         {
-            foreach (var e in Subtree(window).Reverse()) (e as VisualElement)?.RaiseUnloaded();
+            Hide(window);
             window.IsOpen = false;
             Person.Reset();
         }
@@ -31,8 +31,17 @@ namespace Microsoft.Maui.Controls
         {
             var window = element.Window;
             if (window is not null && !wasShown) Show(element);
-            else if (window is null && wasShown)
-                foreach (var e in Subtree(element).Reverse()) (e as VisualElement)?.RaiseUnloaded();
+            else if (window is null && wasShown) Hide(element);
+        }
+
+        /// <summary>Taken off the screen: focus leaves it, then Unloaded, children first.</summary>
+        static void Hide(Element root)
+        {
+            foreach (var e in Subtree(root).OfType<VisualElement>().Reverse())
+            {
+                e.Unfocus();
+                e.RaiseUnloaded();
+            }
         }
 
         /// <summary>Handlers for whatever lacks one, a layout pass, then Loaded, parents first.</summary>
