@@ -16,11 +16,12 @@ public partial class GenericListEditorControl : ContentView
             nameof(Items),
             typeof(ObservableCollection<string>),
             typeof(GenericListEditorControl),
-            new ObservableCollection<string>(),
+            null,
             BindingMode.TwoWay,
             propertyChanged: (b, o, n) =>
                 ((GenericListEditorControl)b).OnItemsReplaced(
-                    o as ObservableCollection<string>, n as ObservableCollection<string>));
+                    o as ObservableCollection<string>, n as ObservableCollection<string>),
+            defaultValueCreator: _ => new ObservableCollection<string>());
 
     public ObservableCollection<string> Items
     {

@@ -23,17 +23,16 @@ public sealed class SpotlightService
     public void Unregister(object control)
     {
         _registered.Remove(control);
-        _hovered.Remove(control);
+        _hovered.RemoveAll(c => c == control);
         if (_editLock == control) _editLock = null;
         if (_searchLock == control) _searchLock = null;
         Update();
     }
 
-    // Pointer entered: the control joins the hovered ones, innermost last.
+    // Pointer entered one of the control's parts: it stays hovered until each part is left; the innermost (latest) wins.
     public void SetActive(object control)
     {
         if (!_registered.Contains(control)) return;
-        _hovered.Remove(control);
         _hovered.Add(control);
         Update();
     }

@@ -263,7 +263,9 @@ namespace Microsoft.Maui.Layouts
     {
         public Size Measure(double widthConstraint, double heightConstraint)
         {
-            var (columns, rows) = Resolve(widthConstraint - grid.Padding.HorizontalThickness, heightConstraint - grid.Padding.VerticalThickness);
+            // As in MAUI, star rows and columns of a grid neither set to fill nor given a size take their content's size when measured.
+            var (columns, rows) = Resolve(grid.HorizontalOptions.Alignment == LayoutAlignment.Fill || grid.WidthRequest >= 0 ? widthConstraint - grid.Padding.HorizontalThickness : double.PositiveInfinity,
+                grid.VerticalOptions.Alignment == LayoutAlignment.Fill || grid.HeightRequest >= 0 ? heightConstraint - grid.Padding.VerticalThickness : double.PositiveInfinity);
             return new Size(Total(columns, grid.ColumnSpacing) + grid.Padding.HorizontalThickness, Total(rows, grid.RowSpacing) + grid.Padding.VerticalThickness);
         }
 

@@ -185,9 +185,10 @@ namespace Microsoft.Maui
             Pump();
         }
 
-        /// <summary>Clicks into a view: it takes focus; a button is clicked, a check box toggled.</summary>
+        /// <summary>Clicks into a view: it takes focus; a button is clicked, a check box toggled. A disabled view takes no input.</summary>
         public static void Click(View view)
         {
+            if (!view.IsEnabled) return;
             view.Focus();
             Native(view)?.RaisePointerPressed();
             if (view is Button button) button.SendClicked();
