@@ -1,6 +1,5 @@
 // Stand-in for MAUI's Application, Window, Page and ResourceDictionary: application resources and theme,
 // windows opened on the stand-in platform, and alerts recorded where the host can read them.
-using System.Collections;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Graphics;
 
@@ -116,7 +115,7 @@ public class ContentPage : Page
     }
 }
 
-public class ResourceDictionary : IDictionary<string, object>
+public class ResourceDictionary
 {
     readonly Dictionary<string, object> _own = [];
     public ICollection<ResourceDictionary> MergedDictionaries { get; } = new List<ResourceDictionary>();
@@ -136,17 +135,4 @@ public class ResourceDictionary : IDictionary<string, object>
     }
 
     public void Add(string key, object value) => _own.Add(key, value);
-    public bool ContainsKey(string key) => TryGetValue(key, out _);
-    public bool Remove(string key) => _own.Remove(key);
-    public ICollection<string> Keys => _own.Keys;
-    public ICollection<object> Values => _own.Values;
-    public int Count => _own.Count;
-    public bool IsReadOnly => false;
-    public void Add(KeyValuePair<string, object> item) => _own.Add(item.Key, item.Value);
-    public void Clear() => _own.Clear();
-    public bool Contains(KeyValuePair<string, object> item) => _own.Contains(item);
-    public void CopyTo(KeyValuePair<string, object>[] array, int arrayIndex) => ((ICollection<KeyValuePair<string, object>>)_own).CopyTo(array, arrayIndex);
-    public bool Remove(KeyValuePair<string, object> item) => _own.Remove(item.Key);
-    public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => _own.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

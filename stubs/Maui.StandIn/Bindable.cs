@@ -89,8 +89,6 @@ public class BindableObject : INotifyPropertyChanged
         property.PropertyChanged?.Invoke(this, old, value!);
     }
 
-    public void ClearValue(BindableProperty property) => SetValueCore(property, property.DefaultValue);
-
     public void SetBinding(BindableProperty property, BindingBase binding)
     {
         RemoveBinding(property);
@@ -154,7 +152,6 @@ public sealed class Binding : BindingBase
     object? _source;
     bool _updating;
 
-    public Binding() { }
     public Binding(string path, BindingMode mode = BindingMode.Default, object? source = null)
     {
         Path = path; Mode = mode; Source = source;

@@ -9,19 +9,16 @@ namespace Microsoft.Maui
     public interface IElementHandler
     {
         object? PlatformView { get; }
-        IElement? VirtualView { get; }
     }
     public interface IVisualTreeElement
     {
         IReadOnlyList<IVisualTreeElement> GetVisualChildren();
-        IVisualTreeElement? GetVisualParent();
     }
 
     /// <summary>The handler the stand-in platform gives an element: it pairs it with its stand-in WinUI object.</summary>
-    public sealed class ElementHandler(IElement view, object platformView) : IElementHandler
+    public sealed class ElementHandler(object platformView) : IElementHandler
     {
         public object? PlatformView { get; } = platformView;
-        public IElement? VirtualView { get; } = view;
     }
 }
 
@@ -79,7 +76,6 @@ namespace Microsoft.Maui.Controls
         internal virtual IEnumerable<Element> LogicalChildren => VisualChildren;
 
         public IReadOnlyList<IVisualTreeElement> GetVisualChildren() => VisualChildren.ToList();
-        public IVisualTreeElement? GetVisualParent() => Parent;
 
         public T FindByName<T>(string name) => (T)FindByName(name)!;
 

@@ -1,7 +1,6 @@
 // Stand-in for MAUI's layouts: Layout, StackLayout, VerticalStackLayout, HorizontalStackLayout, Grid and its
 // definitions, BindableLayout and DataTemplate; Microsoft.Maui.Layouts holds their plain measure and arrange.
 using System.Collections;
-using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Runtime.CompilerServices;
 using Microsoft.Maui.Graphics;
@@ -67,8 +66,6 @@ namespace Microsoft.Maui.Controls
         internal override void ArrangeContent(double width, double height) => Manager.ArrangeChildren(new Rect(0, 0, width, height));
     }
 
-    public enum StackOrientation { Vertical, Horizontal }
-
     public abstract class StackBase : Layout
     {
         public static readonly BindableProperty SpacingProperty = BindableProperty.Create(nameof(Spacing), typeof(double), typeof(StackBase), 0d);
@@ -77,19 +74,10 @@ namespace Microsoft.Maui.Controls
 
     public class StackLayout : StackBase
     {
-        public StackOrientation Orientation { get; set; }
-        protected override ILayoutManager CreateLayoutManager() => new StackLayoutManager(this, () => Orientation == StackOrientation.Horizontal);
+        protected override ILayoutManager CreateLayoutManager() => new StackLayoutManager(this);
     }
 
-    public class VerticalStackLayout : StackBase
-    {
-        protected override ILayoutManager CreateLayoutManager() => new StackLayoutManager(this, () => false);
-    }
-
-    public class HorizontalStackLayout : StackBase
-    {
-        protected override ILayoutManager CreateLayoutManager() => new StackLayoutManager(this, () => true);
-    }
+    public class VerticalStackLayout : StackLayout { }
 
     public class Grid : Layout
     {
@@ -124,7 +112,6 @@ namespace Microsoft.Maui.Controls
         public GridUnitType GridUnitType { get; } = type;
         public static GridLength Auto => new(1, GridUnitType.Auto);
         public static GridLength Star => new(1, GridUnitType.Star);
-        public static implicit operator GridLength(double value) => new(value);
     }
 
     public sealed class ColumnDefinition
@@ -146,10 +133,9 @@ namespace Microsoft.Maui.Controls
 
     public enum LayoutAlignment { Start, Center, End, Fill }
 
-    public readonly struct LayoutOptions(LayoutAlignment alignment, bool expands = false)
+    public readonly struct LayoutOptions(LayoutAlignment alignment)
     {
         public LayoutAlignment Alignment { get; } = alignment;
-        public bool Expands { get; } = expands;
         public static LayoutOptions Start => new(LayoutAlignment.Start);
         public static LayoutOptions Center => new(LayoutAlignment.Center);
         public static LayoutOptions End => new(LayoutAlignment.End);
@@ -173,9 +159,7 @@ namespace Microsoft.Maui.Controls
 
         static readonly ConditionalWeakTable<Layout, NotifyCollectionChangedEventHandler> Subscriptions = new();
 
-        public static void SetItemsSource(BindableObject b, IEnumerable? value) => b.SetValue(ItemsSourceProperty, value);
         public static IEnumerable? GetItemsSource(BindableObject b) => (IEnumerable?)b.GetValue(ItemsSourceProperty);
-        public static void SetItemTemplate(BindableObject b, DataTemplate? value) => b.SetValue(ItemTemplateProperty, value);
 
         static void OnItemsSourceChanged(Layout layout, INotifyCollectionChanged? old, INotifyCollectionChanged? @new)
         {
@@ -213,46 +197,35 @@ namespace Microsoft.Maui.Layouts
         Size ArrangeChildren(Rect bounds);
     }
 
-    /// <summary>Stacks the visible children one after another, with spacing and padding.</summary>
-    public sealed class StackLayoutManager(StackBase stack, Func<bool> horizontal) : ILayoutManager
+    /// <summary>Stacks the visible children one under another, with spacing and padding.</summary>
+    public sealed class StackLayoutManager(StackBase stack) : ILayoutManager
     {
         public Size Measure(double widthConstraint, double heightConstraint)
         {
             var p = stack.Padding;
-            double along = 0, across = 0;
+            double height = 0, width = 0;
             var children = stack.VisibleChildren.ToList();
             foreach (var child in children)
             {
                 var m = child.Margin;
-                var size = horizontal()
-                    ? child.Measure(double.PositiveInfinity, heightConstraint - p.VerticalThickness - m.VerticalThickness)
-                    : child.Measure(widthConstraint - p.HorizontalThickness - m.HorizontalThickness, double.PositiveInfinity);
-                along += horizontal() ? size.Width + m.HorizontalThickness : size.Height + m.VerticalThickness;
-                across = Math.Max(across, horizontal() ? size.Height + m.VerticalThickness : size.Width + m.HorizontalThickness);
+                var size = child.Measure(widthConstraint - p.HorizontalThickness - m.HorizontalThickness, double.PositiveInfinity);
+                height += size.Height + m.VerticalThickness;
+                width = Math.Max(width, size.Width + m.HorizontalThickness);
             }
-            along += Math.Max(0, children.Count - 1) * stack.Spacing;
-            return horizontal() ? new Size(along + p.HorizontalThickness, across + p.VerticalThickness) : new Size(across + p.HorizontalThickness, along + p.VerticalThickness);
+            height += Math.Max(0, children.Count - 1) * stack.Spacing;
+            return new Size(width + p.HorizontalThickness, height + p.VerticalThickness);
         }
 
         public Size ArrangeChildren(Rect bounds)
         {
             var p = stack.Padding;
-            double offset = horizontal() ? p.Left : p.Top;
+            var y = p.Top;
             foreach (var child in stack.Children.OfType<View>())
             {
                 var m = child.Margin;
-                if (horizontal())
-                {
-                    var width = child.Measure(double.PositiveInfinity, bounds.Height - p.VerticalThickness - m.VerticalThickness).Width + m.HorizontalThickness;
-                    VisualElement.ArrangeIn(child, new Rect(offset, p.Top, width, bounds.Height - p.VerticalThickness));
-                    if (child.IsVisible) offset += width + stack.Spacing;
-                }
-                else
-                {
-                    var height = child.Measure(bounds.Width - p.HorizontalThickness - m.HorizontalThickness, double.PositiveInfinity).Height + m.VerticalThickness;
-                    VisualElement.ArrangeIn(child, new Rect(p.Left, offset, bounds.Width - p.HorizontalThickness, height));
-                    if (child.IsVisible) offset += height + stack.Spacing;
-                }
+                var height = child.Measure(bounds.Width - p.HorizontalThickness - m.HorizontalThickness, double.PositiveInfinity).Height + m.VerticalThickness;
+                VisualElement.ArrangeIn(child, new Rect(p.Left, y, bounds.Width - p.HorizontalThickness, height));
+                if (child.IsVisible) y += height + stack.Spacing;
             }
             return bounds.Size;
         }

@@ -15,7 +15,7 @@ namespace Microsoft.Maui.Controls
         internal static void Open(Window window)
         {
             window.IsOpen = true;
-            window.SetHandler(new ElementHandler(window, new WinUI.Window(new IntPtr(++_nextWindowHandle))));
+            window.SetHandler(new ElementHandler(new WinUI.Window(new IntPtr(++_nextWindowHandle))));
             Show(window);
             MainThread.Pump();
         }
@@ -49,7 +49,7 @@ namespace Microsoft.Maui.Controls
         {
             var elements = Subtree(root).ToList();
             foreach (var e in elements.OfType<VisualElement>().Where(e => e.Handler is null))
-                e.SetHandler(new ElementHandler(e, NativeFor(e)));
+                e.SetHandler(new ElementHandler(NativeFor(e)));
             root.Window!.RequestLayout();
             foreach (var e in elements.OfType<VisualElement>()) e.RaiseLoaded();
         }

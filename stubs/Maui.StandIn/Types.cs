@@ -80,8 +80,6 @@ namespace Microsoft.Maui.Controls.Shapes
     {
         public CornerRadius CornerRadius { get; set; }
     }
-
-    public sealed class Rectangle : Shape { }
 }
 
 namespace Microsoft.Maui.Controls.Xaml

@@ -1,7 +1,6 @@
 // Stand-in for MAUI's views: Label, Entry, Button, CheckBox, Picker, Image, BoxView, Border, ContentView,
 // ScrollView, with their properties, events and a plain measure (text width from its length and font size).
 using System.Collections;
-using System.Collections.Specialized;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 
@@ -271,14 +270,13 @@ public class Border : ContentView
 
 public class ScrollView : ContentView
 {
-    public double ScrollX { get; private set; }
     public double ScrollY { get; private set; }
     public event EventHandler<ScrolledEventArgs>? Scrolled;
 
     public Task ScrollToAsync(double x, double y, bool animated)
     {
-        (ScrollX, ScrollY) = (x, y);
-        Scrolled?.Invoke(this, new ScrolledEventArgs(x, y));
+        ScrollY = y;
+        Scrolled?.Invoke(this, new ScrolledEventArgs(y));
         return Task.CompletedTask;
     }
 
@@ -294,9 +292,8 @@ public class ScrollView : ContentView
     }
 }
 
-public sealed class ScrolledEventArgs(double scrollX, double scrollY) : EventArgs
+public sealed class ScrolledEventArgs(double scrollY) : EventArgs
 {
-    public double ScrollX { get; } = scrollX;
     public double ScrollY { get; } = scrollY;
 }
 

@@ -105,8 +105,8 @@ namespace Microsoft.UI.Xaml.Input
 {
     public delegate void TappedEventHandler(object sender, TappedRoutedEventArgs e);
     public delegate void PointerEventHandler(object sender, PointerRoutedEventArgs e);
-    public sealed class TappedRoutedEventArgs : EventArgs { public bool Handled { get; set; } }
-    public sealed class PointerRoutedEventArgs : EventArgs { public bool Handled { get; set; } }
+    public sealed class TappedRoutedEventArgs : EventArgs { }
+    public sealed class PointerRoutedEventArgs : EventArgs { }
 }
 
 namespace Microsoft.UI.Xaml.Media

@@ -145,10 +145,8 @@ public static class XamlLoader
             return text.Split(' ', StringSplitOptions.RemoveEmptyEntries) switch
             {
                 ["RoundRectangle", var r] => new RoundRectangle { CornerRadius = double.Parse(r, CultureInfo.InvariantCulture) },
-                ["Rectangle"] => new Rectangle(),
                 _ => throw new FormatException($"Unknown shape {text}"),
             };
-        if (type == typeof(CornerRadius)) return new CornerRadius(numbers()[0]);
         return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
     }
 
