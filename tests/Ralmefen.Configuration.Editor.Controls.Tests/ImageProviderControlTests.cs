@@ -120,7 +120,7 @@ public class ImageProviderControlTests
     }
 
     [Fact]
-    public void UrlIsFetchedAndEachFailureIsNamed()
+    public async Task UrlIsFetchedAndEachFailureIsNamed()
     {
         var closed = new TcpListener(IPAddress.Loopback, 0);
         closed.Start();
@@ -168,7 +168,7 @@ public class ImageProviderControlTests
         {
             stop.Cancel();
             listener.Stop();
-            try { server.Wait(5000); } catch (AggregateException) { }
+            await Task.WhenAny(server, Task.Delay(5000));
         }
     }
 }
