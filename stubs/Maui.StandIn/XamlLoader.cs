@@ -51,7 +51,7 @@ public static class XamlLoader
             {
                 var property = obj.GetType().GetProperty(member);
                 var values = child.Elements().Select(e => Build(e, scope)).ToList();
-                if (property?.GetValue(obj) is IList list && property.PropertyType != typeof(object)) values.ForEach(v => list.Add(v));
+                if (property?.GetValue(obj) is IList list) values.ForEach(v => list.Add(v));
                 else Assign(obj, property is not null && TypeOf(owner).IsInstanceOfType(obj) ? obj.GetType() : TypeOf(owner), member, values.Single(), scope);
             }
             else AddContent(obj, Build(child, scope), child, scope);
@@ -62,12 +62,7 @@ public static class XamlLoader
     static Type TypeOf(XElement xml) => TypeOf(xml.Name.LocalName);
     static Type TypeOf(string name) => Types.TryGetValue(name, out var t) ? t : throw new InvalidOperationException($"Unknown XAML element {name}");
 
-    static DataTemplate Template(XElement content, Scope scope) => new(() =>
-    {
-        var inner = new Scope(scope.Root);
-        foreach (var pair in scope.Names) inner.Names[pair.Key] = pair.Value;
-        return Build(content, inner);
-    });
+    static DataTemplate Template(XElement content, Scope scope) => new(() => Build(content, scope));
 
     static void AddContent(object parent, object child, XElement xml, Scope scope)
     {
