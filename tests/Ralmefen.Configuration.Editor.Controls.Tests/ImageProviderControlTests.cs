@@ -24,7 +24,7 @@ public class ImageProviderControlTests
         try
         {
             var store = Path.Combine(dir.FullName, "store");
-            foreach (var name in new[] { "logo.png", "banner.png", "icon.png" }) File.WriteAllBytes(Path.Combine(dir.FullName, name), Png);
+            foreach (var name in new[] { "logo.png", "badge.png", "banner.png", "icon.png" }) File.WriteAllBytes(Path.Combine(dir.FullName, name), Png);
             using var host = new HostWindow();
             var logo = new ImageProviderControl { LabelText = "Logo", ImageBasePath = store };
             var banner = new ImageProviderControl { LabelText = "Banner", ImageBasePath = store };
@@ -45,6 +45,13 @@ public class ImageProviderControlTests
             Assert.Equal(copy, logo.Value);
             Assert.True(logo.IsFeatureEnabled && box.IsChecked);
             Assert.False(box.IsEnabled || logo.HasPendingImage);
+
+            Browse(logo, Path.Combine(dir.FullName, "badge.png"));
+            Assert.True(logo.HasPendingImage && box.IsEnabled);
+            Assert.False(box.IsChecked);
+            Person.Click(box);
+            Assert.Equal(Path.Combine(store, "badge.png"), logo.Value);
+            Assert.True(box.IsChecked && logo.IsFeatureEnabled);
 
             Browse(banner, Path.Combine(dir.FullName, "banner.png"));
             Assert.True(banner.TryAcceptPending());

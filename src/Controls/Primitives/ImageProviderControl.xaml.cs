@@ -456,12 +456,7 @@ public partial class ImageProviderControl : ContentView
             catch { /* copy optional */ }
         }
 
-        _suppressEntryChanged = true;
         _valueEntry.Text = chosenPath;
-        _suppressEntryChanged = false;
-
-        UpdatePreview(chosenPath);
-        NotifyPendingChanged();
     }
 
     private async void OnEnabledChanged(object? sender, CheckedChangedEventArgs e)
