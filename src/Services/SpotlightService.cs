@@ -46,33 +46,38 @@ public sealed class SpotlightService
     public void SetEditLock(object control)
     {
         if (!_registered.Contains(control)) return;
+        var changed = _editLock != control;
         _editLock = control;
-        Update();
+        Update(changed);
     }
 
     public void ClearEditLock(object control)
     {
-        if (_editLock == control) _editLock = null;
-        Update();
+        var changed = _editLock == control;
+        if (changed) _editLock = null;
+        Update(changed);
     }
 
     public void SetSearchLock(object control)
     {
         if (!_registered.Contains(control)) return;
+        var changed = _searchLock != control;
         _searchLock = control;
-        Update();
+        Update(changed);
     }
 
     public void ClearSearchLock(object control)
     {
-        if (_searchLock == control) _searchLock = null;
-        Update();
+        var changed = _searchLock == control;
+        if (changed) _searchLock = null;
+        Update(changed);
     }
 
     public void ClearSearchLockOnBackgroundTap()
     {
+        var changed = _searchLock is not null;
         _searchLock = null;
-        Update();
+        Update(changed);
     }
 
     // A tap spotlights the tapped control at once; the locks stay as they are.
@@ -88,11 +93,12 @@ public sealed class SpotlightService
         return false;
     }
 
-    private void Update() => Change(_searchLock ?? _editLock ?? _hovered.LastOrDefault());
+    // A lock that changes is announced even when the spotlit control stays: its holder repaints its focus state.
+    private void Update(bool lockChanged = false) => Change(_searchLock ?? _editLock ?? _hovered.LastOrDefault(), lockChanged);
 
-    private void Change(object? active)
+    private void Change(object? active, bool announce = false)
     {
-        if (ReferenceEquals(active, Active)) return;
+        if (ReferenceEquals(active, Active) && !announce) return;
         Active = active;
         ActiveControlChanged?.Invoke(active);
     }

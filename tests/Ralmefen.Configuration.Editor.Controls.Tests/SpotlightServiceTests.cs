@@ -71,7 +71,7 @@ public class SpotlightServiceTests
             spotlight.SetEditLock(editor);
             Assert.Same(inner, spotlight.Active);
 
-            Assert.Equal([outer, inner, outer, editor, searcher, inner, editor, searcher, inner], seen);
+            Assert.Equal([outer, inner, outer, editor, searcher, searcher, inner, editor, searcher, inner], seen);
         }
         finally
         {
