@@ -34,6 +34,7 @@ public class SearchBarControlTests
         Assert.Equal((true, false), (search.FindByName<Grid>("_leftContainer").IsVisible, search.FindByName<Grid>("_rightContainer").IsVisible));
         Assert.Equal((2 * 16 * 0.55, 0d), (entry.Margin.Left, entry.Margin.Right));
         Assert.Equal((false, false), (plain.FindByName<Grid>("_leftContainer").IsVisible, plain.FindByName<Grid>("_rightContainer").IsVisible));
+        Assert.Equal((13d, 13d, 13d, 13d), (plain.FontSize, plainEntry.FontSize, plain.FindByName<Label>("_leftIcon").FontSize, plain.FindByName<Label>("_rightIcon").FontSize));
 
         search.LeftIconText = null;
         search.RightIconText = "✕";
