@@ -13,6 +13,7 @@ public sealed class SpotlightService
     private readonly List<object> _hovered = [];
     private object? _editLock;
     private object? _searchLock;
+    private (object?, object?) _announcedLocks;
 
     public object? Active { get; private set; }
 
@@ -46,38 +47,33 @@ public sealed class SpotlightService
     public void SetEditLock(object control)
     {
         if (!_registered.Contains(control)) return;
-        var changed = _editLock != control;
         _editLock = control;
-        Update(changed);
+        Update();
     }
 
     public void ClearEditLock(object control)
     {
-        var changed = _editLock == control;
-        if (changed) _editLock = null;
-        Update(changed);
+        if (_editLock == control) _editLock = null;
+        Update();
     }
 
     public void SetSearchLock(object control)
     {
         if (!_registered.Contains(control)) return;
-        var changed = _searchLock != control;
         _searchLock = control;
-        Update(changed);
+        Update();
     }
 
     public void ClearSearchLock(object control)
     {
-        var changed = _searchLock == control;
-        if (changed) _searchLock = null;
-        Update(changed);
+        if (_searchLock == control) _searchLock = null;
+        Update();
     }
 
     public void ClearSearchLockOnBackgroundTap()
     {
-        var changed = _searchLock is not null;
         _searchLock = null;
-        Update(changed);
+        Update();
     }
 
     // A tap spotlights the tapped control at once; the locks stay as they are.
@@ -93,8 +89,13 @@ public sealed class SpotlightService
         return false;
     }
 
-    // A lock that changes is announced even when the spotlit control stays: its holder repaints its focus state.
-    private void Update(bool lockChanged = false) => Change(_searchLock ?? _editLock ?? _hovered.LastOrDefault(), lockChanged);
+    // A lock that changed is announced even when the spotlit control stays: its holder repaints its focus state.
+    private void Update()
+    {
+        var lockChanged = _announcedLocks != (_searchLock, _editLock);
+        _announcedLocks = (_searchLock, _editLock);
+        Change(_searchLock ?? _editLock ?? _hovered.LastOrDefault(), lockChanged);
+    }
 
     private void Change(object? active, bool announce = false)
     {
