@@ -268,7 +268,7 @@ public partial class GenericListEditorControl : ContentView
     private void OnSpotlightLoaded(object? sender, EventArgs e)
     {
         _isLoaded = true;
-        Items.CollectionChanged += OnItemsCollectionChanged;
+        if (Items is not null) Items.CollectionChanged += OnItemsCollectionChanged;
         SpotlightService.Instance.Register(this);
         SpotlightService.Instance.ActiveControlChanged += OnSpotlightChanged;
         OnSpotlightChanged(SpotlightService.Instance.Active);
@@ -277,7 +277,7 @@ public partial class GenericListEditorControl : ContentView
     private void OnSpotlightUnloaded(object? sender, EventArgs e)
     {
         _isLoaded = false;
-        Items.CollectionChanged -= OnItemsCollectionChanged;
+        if (Items is not null) Items.CollectionChanged -= OnItemsCollectionChanged;
         SpotlightService.Instance.Unregister(this);
         SpotlightService.Instance.ActiveControlChanged -= OnSpotlightChanged;
     }

@@ -15,7 +15,10 @@ public class GenericListEditorControlTests
         var hosts = new GenericListEditorControl { LabelText = "Hosts", ItemTypeName = "host", Validator = s => s.Contains(' ') ? "No spaces" : null! };
         var tags = new GenericListEditorControl { ItemTypeName = "tag" };
         tags.Items.Add("red");
-        host.Open(hosts, tags);
+        var ports = new GenericListEditorControl { ItemTypeName = "port" };
+        ports.SetBinding(GenericListEditorControl.ItemsProperty, new Binding("Ports", source: new { Ports = (ObservableCollection<string>?)null }));
+        host.Open(hosts, tags, ports);
+        Assert.True(ports.FindByName<Label>("_emptyLabel").IsVisible);
         Entry entry = hosts.FindByName<Entry>("ItemEntry");
         Button add = hosts.FindByName<Button>("_addButton");
         Label empty = hosts.FindByName<Label>("_emptyLabel"), error = hosts.FindByName<Label>("_validationLabel");
