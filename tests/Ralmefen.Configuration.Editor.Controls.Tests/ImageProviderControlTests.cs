@@ -70,6 +70,15 @@ public class ImageProviderControlTests
             Assert.Equal("", banner.FindByName<Entry>("_valueEntry").Text);
             Assert.Equal("No image", banner.FindByName<Label>("_placeholderLabel").Text);
             Assert.False(banner.IsPreviewValid);
+
+            var other = Directory.CreateDirectory(Path.Combine(dir.FullName, "other")).FullName;
+            File.WriteAllBytes(Path.Combine(other, "logo.png"), [.. Png, 1]);
+            Browse(banner, Path.Combine(other, "logo.png"));
+            Assert.Equal(Png, File.ReadAllBytes(copy));
+            Assert.Equal(Path.Combine(store, "logo (2).png"), banner.FindByName<Entry>("_valueEntry").Text);
+            Browse(banner, copy);
+            Person.Click(clear);
+            Assert.True(File.Exists(copy));
         }
         finally { dir.Delete(true); }
     }
@@ -101,7 +110,7 @@ public class ImageProviderControlTests
         finally { dir.Delete(true); }
     }
 
-    /// <summary>Answers GETs on 127.0.0.1 until the token fires: /logo.png an image, /page.html a page, anything else 404.</summary>
+    /// <summary>Answers GETs on 127.0.0.1 until the token fires: /logo.png an image (/slow.png the same, half a second late), /page.html a page, anything else 404.</summary>
     static async Task Serve(TcpListener listener, CancellationToken token)
     {
         for (var i = 0; i < 20; i++)
@@ -113,9 +122,10 @@ public class ImageProviderControlTests
                 var reader = new StreamReader(stream);
                 var path = (await reader.ReadLineAsync(token))?.Split(' ')[1];
                 while (!string.IsNullOrEmpty(await reader.ReadLineAsync(token))) { }
+                if (path == "/slow.png") await Task.Delay(500, token);
                 var (status, type, body) = path switch
                 {
-                    "/logo.png" => ("200 OK", "image/png", Png),
+                    "/logo.png" or "/slow.png" => ("200 OK", "image/png", Png),
                     "/page.html" => ("200 OK", "text/html", Encoding.UTF8.GetBytes("<html></html>")),
                     _ => ("404 Not Found", "text/plain", Encoding.UTF8.GetBytes("missing")),
                 };
@@ -170,6 +180,12 @@ public class ImageProviderControlTests
             Assert.Equal(("Cannot Accept Image", "Could not reach URL"), Assert.Single(host.Page.DisplayedAlerts));
             Assert.False(box.IsChecked || image.IsFeatureEnabled);
             Assert.Equal("", image.Value);
+
+            Person.Paste(entry, site + "/slow.png");
+            Person.Paste(entry, "");
+            Assert.False(Person.WaitUntil(() => image.IsPreviewValid, 1500));
+            Assert.False(box.IsEnabled);
+            Assert.Equal("No image", placeholder.Text);
         }
         finally
         {

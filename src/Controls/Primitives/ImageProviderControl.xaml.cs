@@ -25,6 +25,7 @@ public partial class ImageProviderControl : ContentView
     private bool _modePickerDropdownOpen;
     private bool _placeholderIsError;
     private bool _isCommitted;
+    private string? _pendingCopyPath;
 
     public static readonly BindableProperty LabelTextProperty =
         BindableProperty.Create(nameof(LabelText), typeof(string), typeof(ImageProviderControl),
@@ -369,7 +370,7 @@ public partial class ImageProviderControl : ContentView
     {
         if (_isCommitted) return;
         var path = _valueEntry.Text;
-        if (string.IsNullOrEmpty(path) || string.IsNullOrEmpty(ImageBasePath))
+        if (string.IsNullOrEmpty(path) || string.IsNullOrEmpty(ImageBasePath) || path != _pendingCopyPath)
             return;
 
         var basePrefix = ImageBasePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
@@ -449,8 +450,13 @@ public partial class ImageProviderControl : ContentView
             {
                 Directory.CreateDirectory(ImageBasePath);
                 var dest = Path.Combine(ImageBasePath, Path.GetFileName(result.FullPath));
+                for (var n = 2; File.Exists(dest) && !string.Equals(result.FullPath, dest, StringComparison.OrdinalIgnoreCase); n++)
+                    dest = Path.Combine(ImageBasePath, $"{Path.GetFileNameWithoutExtension(result.FullPath)} ({n}){Path.GetExtension(result.FullPath)}");
                 if (!string.Equals(result.FullPath, dest, StringComparison.OrdinalIgnoreCase))
-                    File.Copy(result.FullPath, dest, overwrite: true);
+                {
+                    File.Copy(result.FullPath, dest);
+                    _pendingCopyPath = dest;
+                }
                 chosenPath = dest;
             }
             catch { /* copy optional */ }
@@ -598,6 +604,7 @@ public partial class ImageProviderControl : ContentView
 
     private void UpdatePreview(string val)
     {
+        _urlLoadCts?.Cancel();
         if (string.IsNullOrWhiteSpace(val))
         {
             ShowPlaceholderNeutral();
