@@ -242,8 +242,8 @@ public partial class FilePickerControl : ContentView
         _fileEntry.Text = result.FileName;
         _suppressEntrySync = false;
 
-        _fileErrorLabel.IsVisible = false;
         _actualMd5 = ComputeMd5(result.FullPath);
+        _fileErrorLabel.IsVisible = _actualMd5 is null;
 
         SelectedFilePath = result.FullPath;
         SelectedFileName = result.FileName;
