@@ -27,8 +27,7 @@ public partial class FieldEntryControl : ContentView
                 var self = (FieldEntryControl)b;
                 var text = ExtractPlainText(n as FormattedString);
                 self._infoIcon.Opacity = string.IsNullOrEmpty(text) ? 0d : 1d;
-                if (!string.IsNullOrEmpty(text))
-                    ToolTipProperties.SetText(self._infoIcon, text);
+                ToolTipProperties.SetText(self._infoIcon, string.IsNullOrEmpty(text) ? null : text);
             });
 
     public string? LabelText

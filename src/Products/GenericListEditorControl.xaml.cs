@@ -86,8 +86,7 @@ public partial class GenericListEditorControl : ContentView
                 var ctrl = (GenericListEditorControl)b;
                 var text = ExtractPlainText(n as FormattedString);
                 ctrl._infoIcon.Opacity = string.IsNullOrEmpty(text) ? 0 : 1;
-                if (!string.IsNullOrEmpty(text))
-                    ToolTipProperties.SetText(ctrl._infoIcon, text);
+                ToolTipProperties.SetText(ctrl._infoIcon, string.IsNullOrEmpty(text) ? null : text);
             });
 
     public FormattedString DescriptionFormattedText

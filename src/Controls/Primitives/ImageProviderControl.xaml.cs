@@ -52,8 +52,7 @@ public partial class ImageProviderControl : ContentView
             var ctl = (ImageProviderControl)b;
             var text = ExtractPlainText(n as FormattedString);
             ctl._infoIcon.Opacity = string.IsNullOrEmpty(text) ? 0 : 1;
-            if (!string.IsNullOrEmpty(text))
-                ToolTipProperties.SetText(ctl._infoIcon, text);
+            ToolTipProperties.SetText(ctl._infoIcon, string.IsNullOrEmpty(text) ? null : text);
         });
 
     public string LabelText

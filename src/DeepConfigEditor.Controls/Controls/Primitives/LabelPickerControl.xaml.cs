@@ -47,10 +47,7 @@ public partial class LabelPickerControl : ContentView
         LabelPickerControl self = (LabelPickerControl)b;
         string text = ExtractPlainText(n as FormattedString);
         self._infoIcon.Opacity = string.IsNullOrEmpty(text) ? 0 : 1;
-        if (!string.IsNullOrEmpty(text))
-        {
-          ToolTipProperties.SetText(self._infoIcon, text);
-        }
+        ToolTipProperties.SetText(self._infoIcon, string.IsNullOrEmpty(text) ? null : text);
       });
 
   public string LabelText

@@ -50,8 +50,7 @@ public partial class CheckboxFieldControl : ContentView
 				var c       = (CheckboxFieldControl)b;
 				string? txt = ExtractPlainText(n as FormattedString);
 				c._infoIcon.Opacity = string.IsNullOrEmpty(txt) ? 0 : 1;
-				if (!string.IsNullOrEmpty(txt))
-					ToolTipProperties.SetText(c._infoIcon, txt);
+				ToolTipProperties.SetText(c._infoIcon, string.IsNullOrEmpty(txt) ? null : txt);
 			});
 
 	public FormattedString DescriptionFormattedText
