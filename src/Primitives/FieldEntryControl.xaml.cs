@@ -113,10 +113,10 @@ public partial class FieldEntryControl : ContentView
         pointerGesture.PointerExited += (_, _) => SpotlightService.Instance.ClearActive(this);
         GestureRecognizers.Add(pointerGesture);
 
-        var nativeRootTapWired = false;
+        object? nativeRootTapWired = null;
         _rootBorder.HandlerChanged += (_, _) =>
         {
-            if (nativeRootTapWired)
+            if (nativeRootTapWired == _rootBorder.Handler?.PlatformView)
                 return;
             if (_rootBorder.Handler?.PlatformView is not Microsoft.UI.Xaml.UIElement uiElement)
                 return;
@@ -129,7 +129,7 @@ public partial class FieldEntryControl : ContentView
                     SpotlightService.Instance.ClearSearchLockOnBackgroundTap();
                 }),
                 handledEventsToo: true);
-            nativeRootTapWired = true;
+            nativeRootTapWired = uiElement;
         };
 
         // Focus the entry when the label line is clicked

@@ -184,10 +184,10 @@ public partial class GenericListEditorControl : ContentView
         GestureRecognizers.Add(pointerGesture);
 
         // Native tap for unlocking
-        bool nativeRootTapWired = false;
+        object? nativeRootTapWired = null;
         _rootBorder.HandlerChanged += (_, _) =>
         {
-            if (nativeRootTapWired) return;
+            if (nativeRootTapWired == _rootBorder.Handler?.PlatformView) return;
 
             if (_rootBorder.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement native)
             {
@@ -199,7 +199,7 @@ public partial class GenericListEditorControl : ContentView
                         SpotlightService.Instance.ClearSearchLockOnBackgroundTap();
                     }),
                     handledEventsToo: true);
-                nativeRootTapWired = true;
+                nativeRootTapWired = native;
             }
         };
 

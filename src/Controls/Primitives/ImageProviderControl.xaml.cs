@@ -176,11 +176,11 @@ public partial class ImageProviderControl : ContentView
         _enabledCheckbox.IsEnabled = false;
 
         // HandlerChanged fires when the native element updates.
-        // Once wired we must not wire again or handlers double-fire.
-        bool nativeRootTapWired = false;
+        // Once an element is wired we must not wire it again or handlers double-fire.
+        object? nativeRootTapWired = null;
         _rootBorder.HandlerChanged += (_, _) =>
         {
-            if (nativeRootTapWired) return;
+            if (nativeRootTapWired == _rootBorder.Handler?.PlatformView) return;
             if (_rootBorder.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement el)
             {
                 el.AddHandler(
@@ -193,7 +193,7 @@ public partial class ImageProviderControl : ContentView
                     handledEventsToo: true);
                 el.PointerEntered += (_, _) => SpotlightService.Instance.SetActive(this);
                 el.PointerExited += (_, _) => SpotlightService.Instance.ClearActive(this);
-                nativeRootTapWired = true;
+                nativeRootTapWired = el;
             }
         };
 

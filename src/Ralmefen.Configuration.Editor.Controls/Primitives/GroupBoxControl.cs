@@ -165,13 +165,13 @@ public class GroupBoxControl : ContentView
 
     internal static void AddNativeTap(View v, string surface)
     {
-        bool wired = false;
+        object? wired = null;
         v.HandlerChanged += (_, _) =>
         {
-            if (wired) return;
+            if (wired == v.Handler?.PlatformView) return;
             if (v.Handler?.PlatformView is not Microsoft.UI.Xaml.UIElement el) return;
             el.Tapped += (_, _) => { SpotlightService.Instance.ClearSearchLockOnBackgroundTap(); };
-            wired = true;
+            wired = el;
         };
     }
 }

@@ -107,10 +107,10 @@ public partial class LabelPickerControl : ContentView
   {
     InitializeComponent();
 
-    bool nativeRootTapWired = false;
+    object? nativeRootTapWired = null;
     _rootBorder.HandlerChanged += (_, _) =>
     {
-      if (nativeRootTapWired) return;
+      if (nativeRootTapWired == _rootBorder.Handler?.PlatformView) return;
       if (_rootBorder.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement nativeBorder)
       {
         nativeBorder.AddHandler(
@@ -126,7 +126,7 @@ public partial class LabelPickerControl : ContentView
           handledEventsToo: true);
         nativeBorder.PointerEntered += (_, _) => SpotlightService.Instance.SetActive(this);
         nativeBorder.PointerExited += (_, _) => SpotlightService.Instance.ClearActive(this);
-        nativeRootTapWired = true;
+        nativeRootTapWired = nativeBorder;
       }
     };
 

@@ -295,10 +295,10 @@ public partial class TabControl : ContentView
             int capturedIndex = i;
 
             // WinUI: wire a native tap on the label's TextBlock once its handler exists; SelectTab ignores repeated taps on the already selected tab.
-            bool nativeTabTapWired = false;
+            object? nativeTabTapWired = null;
             label.HandlerChanged += (_, _) =>
             {
-                if (nativeTabTapWired)
+                if (nativeTabTapWired == label.Handler?.PlatformView)
                 {
                     return;
                 }
@@ -306,7 +306,7 @@ public partial class TabControl : ContentView
                 if (label.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.TextBlock platformText)
                 {
                     platformText.Tapped += (_, _) => SelectTab(capturedIndex);
-                    nativeTabTapWired = true;
+                    nativeTabTapWired = platformText;
                 }
             };
             _contentFactories.Add(tabs[i].ContentFactory);
@@ -330,10 +330,10 @@ public partial class TabControl : ContentView
 
         // WinUI: clear the search lock when the tab strip or content area is tapped.
         // Uses AddHandler TappedEvent handledEventsToo so already-handled taps still clear the lock (we never set Handled).
-        bool nativeStripTapWired = false;
+        object? nativeStripTapWired = null;
         _tabStrip.HandlerChanged += (_, _) =>
         {
-            if (nativeStripTapWired)
+            if (nativeStripTapWired == _tabStrip.Handler?.PlatformView)
             {
                 return;
             }
@@ -343,14 +343,14 @@ public partial class TabControl : ContentView
                 native.AddHandler(Microsoft.UI.Xaml.UIElement.TappedEvent,
                     new Microsoft.UI.Xaml.Input.TappedEventHandler((_, _) =>
                         SpotlightService.Instance.ClearSearchLockOnBackgroundTap()), true);
-                nativeStripTapWired = true;
+                nativeStripTapWired = native;
             }
         };
 
-        bool nativeContentBorderTapWired = false;
+        object? nativeContentBorderTapWired = null;
         _contentBorder.HandlerChanged += (_, _) =>
         {
-            if (nativeContentBorderTapWired)
+            if (nativeContentBorderTapWired == _contentBorder.Handler?.PlatformView)
             {
                 return;
             }
@@ -360,7 +360,7 @@ public partial class TabControl : ContentView
                 background.AddHandler(Microsoft.UI.Xaml.UIElement.TappedEvent,
                     new Microsoft.UI.Xaml.Input.TappedEventHandler((_, _) =>
                         SpotlightService.Instance.ClearSearchLockOnBackgroundTap()), true);
-                nativeContentBorderTapWired = true;
+                nativeContentBorderTapWired = background;
             }
         };
 

@@ -129,10 +129,10 @@ public partial class CheckboxFieldControl : ContentView
 		hoverGesture.PointerExited  += (_, _) => SpotlightService.Instance.ClearActive(this);
 		GestureRecognizers.Add(hoverGesture);
 
-		bool nativeRootTapWired = false;
+		object? nativeRootTapWired = null;
 		_rootBorder.HandlerChanged += (_, _) =>
 		{
-			if (nativeRootTapWired)
+			if (nativeRootTapWired == _rootBorder.Handler?.PlatformView)
 				return;
 
 			if (_rootBorder.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement nativeRoot)
@@ -145,7 +145,7 @@ public partial class CheckboxFieldControl : ContentView
 						SpotlightService.Instance.ClearSearchLockOnBackgroundTap();
 					}),
 					handledEventsToo: true);
-				nativeRootTapWired = true;
+				nativeRootTapWired = nativeRoot;
 			}
 		};
 
