@@ -221,7 +221,7 @@ public partial class FieldEntryControl : ContentView
             : isDark ? Colors.White : Colors.Black;
         // Active field's label goes bold so the cue appears even when unfocused.
         _labelText.FontAttributes = isActive ? FontAttributes.Bold : FontAttributes.None;
-        ((VisualElement)_labelText).Shadow = null;
+        _labelText.Shadow = null;
         _rootBorder.Stroke = new SolidColorBrush(Colors.Transparent);
     }
 

@@ -284,7 +284,7 @@ public partial class GenericListEditorControl : ContentView
     private void OnSpotlightChanged(object? active)
     {
         bool isSelf = active is not null &&
-                      (active == (object)this || SpotlightService.IsDescendantOf(active, this));
+                      (active == this || SpotlightService.IsDescendantOf(active, this));
 
         bool isDark = Application.Current?.RequestedTheme == AppTheme.Dark;
         Color spotlightColor = SpotlightColors.Current;

@@ -766,11 +766,11 @@ public partial class ImageProviderControl : ContentView
         {
             cb.DispatcherQueue.TryEnqueue(
                 Microsoft.UI.Dispatching.DispatcherQueuePriority.Low,
-                (Microsoft.UI.Dispatching.DispatcherQueueHandler)(() =>
+                () =>
                 {
                     cb.MinHeight = 0;
                     cb.Height = 32;
-                }));
+                });
         }
 
         SpotlightService.Instance.Register(this);
