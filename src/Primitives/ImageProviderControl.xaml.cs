@@ -761,8 +761,7 @@ public partial class ImageProviderControl : ContentView
     {
         // HeightRequest does not reliably reach the native WinUI ComboBox,
         // so set the height explicitly once the native control is ready.
-        var nativeElement = _modePicker.Handler?.PlatformView;
-        if (nativeElement is Microsoft.UI.Xaml.Controls.ComboBox cb)
+        if (_modePicker.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.ComboBox cb)
         {
             cb.DispatcherQueue.TryEnqueue(
                 Microsoft.UI.Dispatching.DispatcherQueuePriority.Low,
@@ -810,12 +809,9 @@ public partial class ImageProviderControl : ContentView
 
         _enabledLabel.TextColor = spotlit ? spotlightColor : defaultColor;
 
-        var capturedSpotlit = spotlit;
-        var capturedSpotlitColor = spotlightColor;
-        var capturedDefaultColor = defaultColor;
         MainThread.BeginInvokeOnMainThread(() =>
         {
-            _modePicker.TextColor = capturedSpotlit ? capturedSpotlitColor : capturedDefaultColor;
+            _modePicker.TextColor = spotlit ? spotlightColor : defaultColor;
         });
 
         _valueEntry.PlaceholderColor = spotlit ? spotlightColor : Colors.Gray;

@@ -284,14 +284,11 @@ public partial class LabelPickerControl : ContentView
     _rootBorder.Stroke = new Microsoft.Maui.Controls.SolidColorBrush(Microsoft.Maui.Graphics.Colors.Transparent);
 
     // Defer ThePicker updates to break synchronous binding recursion; dispatcher preserves ordering
-    bool capturedSpotlit = spotlit;
-    Color capturedSpotlitColor = spotlitColor;
-    Color capturedDefaultColor = defaultColor;
     if (IsEnabled)
     {
       MainThread.BeginInvokeOnMainThread(() =>
       {
-        ThePicker.TextColor = capturedSpotlit ? capturedSpotlitColor : capturedDefaultColor;
+        ThePicker.TextColor = spotlit ? spotlitColor : defaultColor;
       });
     }
   }

@@ -493,18 +493,17 @@ public partial class TabControl : ContentView
             : Color.FromArgb("#512BD4");
 
         _isDark = Application.Current?.RequestedTheme == AppTheme.Dark;
-        bool dark = _isDark;
 
         Color activeTabBg =
-            (Application.Current?.Resources.TryGetValue(dark ? "PageTintDark" : "PageTintLight", out object? tintObj) ?? false) && tintObj is Color ttc
+            (Application.Current?.Resources.TryGetValue(_isDark ? "PageTintDark" : "PageTintLight", out object? tintObj) ?? false) && tintObj is Color ttc
             ? ttc
-            : (dark ? Color.FromArgb("#2A2A2A") : Color.FromArgb("#EFEFEF"));
+            : (_isDark ? Color.FromArgb("#2A2A2A") : Color.FromArgb("#EFEFEF"));
 
         _currentTint = activeTabBg;
 
-        Color inactiveTabBg = dark ? Res("TabUnselectedBgDark", Color.FromArgb("#2D2D2D"))       : Res("TabUnselectedBgLight", Color.FromArgb("#D0D0D0"));
-        Color strokeSelected   = dark ? Res("TabStrokeSelectedDark", Color.FromArgb("#666666"))       : Res("TabStrokeSelectedLight", Color.FromArgb("#999999"));
-        Color strokeUnselected = dark ? Res("TabStrokeUnselectedDark", Color.FromArgb("#606060"))     : Res("TabStrokeUnselectedLight", Color.FromArgb("#A8A8A8"));
+        Color inactiveTabBg = _isDark ? Res("TabUnselectedBgDark", Color.FromArgb("#2D2D2D"))       : Res("TabUnselectedBgLight", Color.FromArgb("#D0D0D0"));
+        Color strokeSelected   = _isDark ? Res("TabStrokeSelectedDark", Color.FromArgb("#666666"))       : Res("TabStrokeSelectedLight", Color.FromArgb("#999999"));
+        Color strokeUnselected = _isDark ? Res("TabStrokeUnselectedDark", Color.FromArgb("#606060"))     : Res("TabStrokeUnselectedLight", Color.FromArgb("#A8A8A8"));
 
         if (_tabSelectedBrush == null) _tabSelectedBrush = new SolidColorBrush(strokeSelected);
         else _tabSelectedBrush.Color = strokeSelected;
@@ -519,7 +518,7 @@ public partial class TabControl : ContentView
             _tabBorders[i].Stroke = isSelected ? _tabSelectedBrush : _tabUnselectedBrush;
             _underlines[i].BackgroundColor = isSelected ? activeAccentColor : strokeSelected;
             _tabLabels[i].TextColor = isSelected
-                ? (dark ? Colors.White : Colors.Black)
+                ? (_isDark ? Colors.White : Colors.Black)
                 : Color.FromArgb("#888888");
             _tabLabels[i].FontAttributes = isSelected ? FontAttributes.Bold : FontAttributes.None;
         }
