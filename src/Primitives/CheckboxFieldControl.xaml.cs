@@ -243,8 +243,8 @@ public partial class CheckboxFieldControl : ContentView
 				byte  a     = (byte)(sl.Alpha       * 255f);
 				byte  r     = (byte)(sl.Red          * 255f);
 				byte  g     = (byte)(sl.Green        * 255f);
-				byte  b2    = (byte)(sl.Blue         * 255f);
-				var   bord  = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(a, r, g, b2));
+				byte  b     = (byte)(sl.Blue         * 255f);
+				var   bord  = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(a, r, g, b));
 				var   trans = new Microsoft.UI.Xaml.Media.SolidColorBrush(
 				                  Microsoft.UI.Colors.Transparent); // fully transparent background
 

@@ -93,7 +93,7 @@ public partial class DirectoryPickerControl : ContentView
     // Change handlers
     // -------------------------------------------------------------------------
 
-    private static void OnDescriptionChanged(BindableObject b, object? c, object? newValue)
+    private static void OnDescriptionChanged(BindableObject b, object? oldValue, object? newValue)
     {
         if (b is not DirectoryPickerControl control) return;
 
@@ -110,7 +110,7 @@ public partial class DirectoryPickerControl : ContentView
 
     private bool _suppressEntrySync;
 
-    private static void OnSelectedPathChanged(BindableObject b, object? c, object? newValue)
+    private static void OnSelectedPathChanged(BindableObject b, object? oldValue, object? newValue)
     {
         if (b is not DirectoryPickerControl control) return;
         if (control._suppressEntrySync) return;

@@ -270,11 +270,11 @@ public partial class FieldEntryControl : ContentView
             ErrorLabel.Margin = new Thickness(_labelGrid.Width + 8, 0, 0, 0);
     }
 
-    static void SyncNativeReadOnly(bool maUiEnabled, Microsoft.UI.Xaml.Controls.TextBox tb)
+    static void SyncNativeReadOnly(bool mauiEnabled, Microsoft.UI.Xaml.Controls.TextBox tb)
     {
-        tb.IsReadOnly = !maUiEnabled;
+        tb.IsReadOnly = !mauiEnabled;
         // Keep the native control enabled so Loaded / theme handlers still run when MAUI disables the Entry.
-        if (!maUiEnabled)
+        if (!mauiEnabled)
             tb.IsEnabled = true;
     }
 

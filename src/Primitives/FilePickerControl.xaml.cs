@@ -180,7 +180,7 @@ public partial class FilePickerControl : ContentView
 
     // ── Property changed ─────────────────────────────────────────────────────
 
-    private static void OnDescriptionChanged(BindableObject b, object c, object newValue)
+    private static void OnDescriptionChanged(BindableObject b, object oldValue, object newValue)
     {
         var ctrl = (FilePickerControl)b;
         if (newValue is FormattedString fs && fs.Spans.Count > 0)
@@ -194,7 +194,7 @@ public partial class FilePickerControl : ContentView
         }
     }
 
-    private static void OnSelectedFilePathChanged(BindableObject b, object c, object newValue)
+    private static void OnSelectedFilePathChanged(BindableObject b, object oldValue, object newValue)
     {
         var ctrl = (FilePickerControl)b;
         if (ctrl._suppressEntrySync) return;
