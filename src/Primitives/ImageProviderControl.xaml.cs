@@ -652,7 +652,6 @@ public partial class ImageProviderControl : ContentView
             return;
         }
 
-        _urlLoadCts?.Cancel();
         _urlLoadCts?.Dispose();
         _urlLoadCts = new CancellationTokenSource();
 
